@@ -4,7 +4,6 @@
 // outputs come back as CTS, DSR and DCD.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
