@@ -305,8 +305,10 @@ namespace Ixretec.Usb
                                 case 1:
                                     disconnect = true;
                                     // On abort bSuccess stays false, so the check below leaves the
-                                    // loop.
+                                    // loop. The cancelled read must have ended before its buffer
+                                    // and overlapped are freed in finally.
                                     Native.CancelIo(myReadHandle);
+                                    Native.GetOverlappedResult(myReadHandle, pReadOverlapped, ref bytesRead, true);
                                     break;
                             }
                         }

@@ -169,12 +169,17 @@ namespace Ixretec.Usb.Stubs
             }
         }
 
-        // Drops the pending read, so that nothing is written into its buffer later.
+        // Ends the pending read as aborted, so that nothing is written into its buffer later.
         [UnmanagedCallersOnly]
         private static int CancelIo(nint handle)
         {
             lock (sync)
-                handles[handle].pendingBuffer = IntPtr.Zero;
+            {
+                StandInDevice device = handles[handle];
+                if (device.pendingBuffer != IntPtr.Zero)
+                    device.readError = operationAborted;
+                device.pendingBuffer = IntPtr.Zero;
+            }
             return 0;
         }
 
@@ -189,6 +194,7 @@ namespace Ixretec.Usb.Stubs
         private const int packetSize = 65;
         private const int fileNotFound = 2;
         private const int ioPending = 997;
+        private const int operationAborted = 995;
         private const int deviceNotConnected = 1167;
 
         private static readonly object sync = new object();
