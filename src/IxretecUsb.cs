@@ -107,7 +107,9 @@ namespace Ixretec.Usb
 
         public bool Connected()
         {
-            return myWriteHandle != null && !myWriteHandle.IsClosed;
+            // Read once, as the reader thread may null the field when the device is lost.
+            SafeFileHandle handle = myWriteHandle;
+            return handle != null && !handle.IsClosed;
         }
 
         public bool Connect(string devicePath)
