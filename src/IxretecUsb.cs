@@ -126,6 +126,7 @@ namespace Ixretec.Usb
                     // Drops packets queued before this connection so they are not sent to the
                     // newly opened device.
                     writeQueue.Clear();
+                    writeFailed = false;
 
                     readThread = new Thread(new ThreadStart(this.ReadLoop));
                     writeThread = new Thread(new ThreadStart(this.WriteLoop));
@@ -305,7 +306,8 @@ namespace Ixretec.Usb
                                     break;
 
                                 case 1:
-                                    disconnect = true;
+                                    // A failed write also aborts, and is then a lost connection.
+                                    disconnect = !writeFailed;
                                     // On abort bSuccess stays false, so the check below leaves the
                                     // loop. The cancelled read must have ended before its buffer
                                     // and overlapped are freed in finally.
@@ -317,7 +319,7 @@ namespace Ixretec.Usb
                     }
 
                     // A short read or any failure ends the loop and is treated as a lost
-                    // connection unless it was an abort.
+                    // connection unless Disconnect aborted it.
                     if(!bSuccess || bytesRead != nalusbPacketSize)
                         break;
 
@@ -451,10 +453,14 @@ namespace Ixretec.Usb
                         result = false;
                     }
                     
-                    if(!result)
-                        break;
-                    else if(bytesWritten != nalusbPacketSize)
-                        return; // Write issue: exit from thread
+                    if(!result || bytesWritten != nalusbPacketSize)
+                    {
+                        // Write issue: exit from thread, and stop the reader so that the loss is
+                        // reported.
+                        writeFailed = true;
+                        abortIoEvent.Set();
+                        return;
+                    }
                 }
                 else
                 {
@@ -522,6 +528,7 @@ namespace Ixretec.Usb
         private Queue writeQueue;
 
         private string devicePath;
+        private bool writeFailed;
 
         private System.Threading.Timer writeRequestTimer;
     }
