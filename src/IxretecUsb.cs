@@ -131,8 +131,10 @@ namespace Ixretec.Usb
                     readThread = new Thread(new ThreadStart(this.ReadLoop));
                     writeThread = new Thread(new ThreadStart(this.WriteLoop));
 
-                    readThread.Start();
+                    // The writer starts first, as the reader joins it when the device fails at
+                    // once.
                     writeThread.Start();
+                    readThread.Start();
 
                     this.devicePath = devicePath;
                     return true;
