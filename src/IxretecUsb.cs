@@ -274,14 +274,11 @@ namespace Ixretec.Usb
             readOverlap.OffsetHigh = 0;
             readOverlap.EventHandleIntPtr = readCompletedEvent.SafeWaitHandle.DangerousGetHandle();
 
-            IntPtr pReadOverlapped = IntPtr.Zero;
             // Pack pins the structure so its address stays valid while the read is pending; it is
             // released by Unpack in finally.
-            NativeOverlapped* readNOverlap = readOverlap.Pack(null, null);
-            pReadOverlapped = new IntPtr((void*)readNOverlap);
+            IntPtr pReadOverlapped = (IntPtr)readOverlap.Pack(null, null);
 
-            IntPtr readBuffer = IntPtr.Zero;
-            readBuffer = Marshal.AllocHGlobal(nalusbPacketSize);
+            IntPtr readBuffer = Marshal.AllocHGlobal(nalusbPacketSize);
 
             try
             {
@@ -298,10 +295,8 @@ namespace Ixretec.Usb
 
                         if (errorCode == (int)Native.ErrorCodes.IoPending)
                         {
-                            int num;
                             EventWaitHandle[] waits = { readCompletedEvent, abortIoEvent };
-                            num = EventWaitHandle.WaitAny(waits);
-                            switch (num)
+                            switch (EventWaitHandle.WaitAny(waits))
                             {
                                 case 0:
                                     bSuccess = Native.GetOverlappedResult(myReadHandle, pReadOverlapped, ref bytesRead, true);
@@ -381,7 +376,7 @@ namespace Ixretec.Usb
                     Marshal.FreeHGlobal(readBuffer);
 
                 if (pReadOverlapped != IntPtr.Zero)
-                    Overlapped.Unpack((NativeOverlapped*)(void*)pReadOverlapped);
+                    Overlapped.Unpack((NativeOverlapped*)pReadOverlapped);
 
                 // When the read fails by itself the writer still has to be stopped, so the abort
                 // is raised here too.
@@ -406,7 +401,7 @@ namespace Ixretec.Usb
         private void closeHandles()
         {
             // Waits 100 ms before closing the handles.
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
             if (myWriteHandle != null)
             {
                 if (!myWriteHandle.IsClosed)
@@ -532,6 +527,6 @@ namespace Ixretec.Usb
         private string devicePath;
         private bool writeFailed;
 
-        private System.Threading.Timer writeRequestTimer;
+        private Timer writeRequestTimer;
     }
 }
